@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ServiceProcess;
+using Serilog;
+
+namespace springPatcher;
+
+public static class YServiceController
+{
+    /// <summary>
+    /// Anything not in the Stopped state counts, including services that are still starting or
+    /// stopping.
+    /// </summary>
+    public static ICollection<ServiceController> RunningServices => ActiveServices.Where(s => s.Status != ServiceControllerStatus.Stopped).ToList();
+
+    /// <summary>
+    /// Only the services in the list below are considered; other services on the machine are
+    /// ignored.
+    /// </summary>
+    private static ICollection<ServiceController> ActiveServices =>
+        ServiceController.GetServices().Where(s => Services.Contains(s.ServiceName)).ToList();
+
+    public static readonly ICollection<string> Services = new[]
+    {
+        "TorleTecSQ-Management",
+        "TorleTecSQ-EUI",
+        "TorleTecPS",
+    };
+
+    /// <summary>
+    /// Stops selected services, invokes provided action and restarts the services
+    /// </summary>
+    public static void ModifyServices(ILogger logger, bool dryRun, Action action)
+    {
+        // Records which services were running so that only those are started again afterwards.
+        Dictionary<ServiceController, bool> servicesRunning = new();
+
+        // stop selected services
+        foreach (var s in ActiveServices)
+        {
+            // A service that is paused or still changing state is neither stopped here nor
+            // restarted later.
+            servicesRunning[s] = s.Status == ServiceControllerStatus.Running;
+            if (servicesRunning[s])
+            {
+                logger.Information("Stopping service " + s.ServiceName);
+                if (!dryRun)
+                    s.Stop();
+            }
+        }
+
+        logger.Information("Waiting for all services to stop");
+        
+        // A fresh query is used here; WaitForStatus blocks with no timeout until each service
+        // reaches Stopped.
+        foreach (var s in ActiveServices)
+        {
+            if (!dryRun) s.WaitForStatus(ServiceControllerStatus.Stopped);
+        }
+        
+        logger.Information("All services are stopped");
+
+        // execute the patch invocation
+        action.Invoke();
+        
+        // return the previously running services to their state, except for the distributed layer service
+        foreach (var (s, running) in servicesRunning)
+        {
+            // The distributed layer service is never in the list above, so this check has no
+            // effect on the current list.
+            if(running && s.ServiceName != "TorleTecSQ-SPOCGS")
+            {
+                logger.Information("Starting service " + s.ServiceName);
+                if (!dryRun)
+                    s.Start();
+            }
+        }
+    }
+}
