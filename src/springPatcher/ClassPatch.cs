@@ -63,9 +63,9 @@ namespace springPatcher
                     }
                 }
 
-                // This condition tests the unpacked end-user folder, which EuiPatcher deletes, so
-                // once that folder is gone a later run skips the EUI check entirely.
-                if (Directory.Exists(Path.Combine(_root, "SPOC", "EUI", "webapps", "end-user")))
+                // Gated on the war, like the YPS plugins, so a run after the unpacked folder was
+                // deleted still checks the EUI.
+                if (File.Exists(Path.Combine(_root, "SPOC", "EUI", "webapps", "end-user.war")))
                 {
                     eui.PatchService();
                 }

@@ -26,6 +26,7 @@ public static class YServiceController
         "TorleTecSQ-Management",
         "TorleTecSQ-EUI",
         "TorleTecPS",
+        "TorleTecSQ-SPOCGS",
     };
 
     /// <summary>
@@ -67,8 +68,6 @@ public static class YServiceController
         // return the previously running services to their state, except for the distributed layer service
         foreach (var (s, running) in servicesRunning)
         {
-            // The distributed layer service is never in the list above, so this check has no
-            // effect on the current list.
             if(running && s.ServiceName != "TorleTecSQ-SPOCGS")
             {
                 logger.Information("Starting service " + s.ServiceName);

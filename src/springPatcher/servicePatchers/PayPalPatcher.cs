@@ -1,6 +1,5 @@
 using ICSharpCode.SharpZipLib.Zip;
 using Serilog;
-using springPatcher.res;
 using springPatcher.utils;
 using System.Reflection;
 
