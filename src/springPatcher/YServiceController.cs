@@ -40,10 +40,10 @@ public static class YServiceController
         // stop selected services
         foreach (var s in ActiveServices)
         {
-            // A service that is paused or still changing state is neither stopped here nor
-            // restarted later.
+            // A paused service is stopped too, so the wait below ends, but is not restarted later;
+            // one still changing state is neither stopped here nor restarted later.
             servicesRunning[s] = s.Status == ServiceControllerStatus.Running;
-            if (servicesRunning[s])
+            if (servicesRunning[s] || s.Status == ServiceControllerStatus.Paused)
             {
                 logger.Information("Stopping service " + s.ServiceName);
                 if (!dryRun)
@@ -63,16 +63,22 @@ public static class YServiceController
         logger.Information("All services are stopped");
 
         // execute the patch invocation
-        action.Invoke();
-        
-        // return the previously running services to their state, except for the distributed layer service
-        foreach (var (s, running) in servicesRunning)
+        try
         {
-            if(running && s.ServiceName != "TorleTecSQ-SPOCGS")
+            action.Invoke();
+        }
+        finally
+        {
+            // return the previously running services to their state, except for the distributed layer service,
+            // also when the patch fails
+            foreach (var (s, running) in servicesRunning)
             {
-                logger.Information("Starting service " + s.ServiceName);
-                if (!dryRun)
-                    s.Start();
+                if(running && s.ServiceName != "TorleTecSQ-SPOCGS")
+                {
+                    logger.Information("Starting service " + s.ServiceName);
+                    if (!dryRun)
+                        s.Start();
+                }
             }
         }
     }

@@ -124,6 +124,17 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
+    public void ModifyServices_StopsAPausedServiceInsteadOfWaitingForItForever()
+    {
+        Service(Management, "Paused");
+
+        var modify = Task.Run(() => YServiceController.ModifyServices(new LoggerConfiguration().CreateLogger(), false, () => { }));
+
+        Assert.True(modify.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal("Stopped", Status(Management));
+    }
+
+    [Fact]
     public void DryRunWithDistributedLayer_ShowsTheNoticeAndReportsEachPatchChangingNothing()
     {
         Service(DistributedLayer, "Running");

@@ -68,9 +68,8 @@ namespace springPatcher.servicePatchers
             }
 
             var warPath = _webAppFolder + ".war";
-            // Opening the archive throws if the war is missing, and in a dry run the archive
-            // handle is never closed.
-            var zip = new ZipFile(warPath);
+            // Opening the archive throws if the war is missing.
+            using var zip = new ZipFile(warPath);
             IStaticDataSource patchDataSource;
 
             // specifying the IStaticDataSource tell the library what it's doing the reading and wat it is reading

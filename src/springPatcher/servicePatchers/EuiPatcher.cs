@@ -69,9 +69,8 @@ namespace springPatcher.servicePatchers
             }
 
             var warPath = _webAppFolder + ".war";
-            // The war must exist; the constructor throws otherwise, and the handle stays open in a
-            // dry run.
-            var zip = new ZipFile(warPath);
+            // The war must exist; the constructor throws otherwise.
+            using var zip = new ZipFile(warPath);
             IStaticDataSource patchDataSource;
             // specifying the IStaticDataSource tell the library what it's doing the reading and wat it is reading
             Assembly assembly = typeof(ClassPatch).GetTypeInfo().Assembly;

@@ -71,8 +71,8 @@ namespace springPatcher.servicePatchers
             }
 
             var warPath = _webAppFolder + ".war";
-            // This throws if ROOT.war is absent; in a dry run the opened archive is never closed.
-            var zip = new ZipFile(warPath);
+            // This throws if ROOT.war is absent.
+            using var zip = new ZipFile(warPath);
             IStaticDataSource patchDataSource;
 
             // specifying the IStaticDataSource tell the library what it's doing the reading and wat it is reading

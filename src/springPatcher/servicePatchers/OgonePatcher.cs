@@ -70,7 +70,7 @@ namespace springPatcher.servicePatchers
             var warPath = _webAppFolder + ".war";
             // ClassPatch only calls this when the war exists, so opening it is expected to
             // succeed.
-            var zip = new ZipFile(warPath);
+            using var zip = new ZipFile(warPath);
             IStaticDataSource patchDataSource;
 
             // specifying the IStaticDataSource tell the library what it's doing the reading and wat it is reading

@@ -62,7 +62,7 @@ namespace springPatcher.servicePatchers
             }
 
             // The archive is opened even in dry-run, so a missing .war throws here in both modes.
-            ZipFile fileZip = new(_webAppFolder + ".war");
+            using ZipFile fileZip = new(_webAppFolder + ".war");
 
             var assembly = typeof(ClassPatch).GetTypeInfo().Assembly;
             var stream = assembly.GetManifestResourceStream("springPatcher.res." + PatchFileName);
@@ -79,8 +79,6 @@ namespace springPatcher.servicePatchers
                     fileZip.Add(inMemoryData, entryName);
 
                     fileZip.CommitUpdate();
-                    // Close is only reached in the write branch; in dry-run or on a missing
-                    // resource the archive stays open.
                     fileZip.Close();
                     _logger.Information("Paypal-integration patch file was successfully applied.");
                 }

@@ -75,7 +75,7 @@ namespace springPatcher.servicePatchers
             var warPath = _webAppFolder + ".war";
             // This throws if ROOT.war is missing, although ClassPatch only checks for the YPS
             // folder before calling.
-            var zip = new ZipFile(warPath);
+            using var zip = new ZipFile(warPath);
             IStaticDataSource patchClassDataSource, patchContextDataSource;
 
             // specifying the IStaticDataSource tell the library what it's doing the reading and wat it is reading

@@ -59,7 +59,7 @@ namespace springPatcher.servicePatchers
             }
 
             // Opened before the dry-run check, so a missing .war throws in either mode.
-            ZipFile fileZip = new ZipFile(_webAppFolder + ".war");
+            using ZipFile fileZip = new ZipFile(_webAppFolder + ".war");
 
             var assembly = typeof(ClassPatch).GetTypeInfo().Assembly;
             var stream = assembly.GetManifestResourceStream("springPatcher.res." + PatchFileName);
@@ -75,7 +75,6 @@ namespace springPatcher.servicePatchers
                     fileZip.Add(inMemoryData, entryName);
 
                     fileZip.CommitUpdate();
-                    // Only this branch closes the archive.
                     fileZip.Close();
                     _logger.Information("User-management patch file was successfully applied.");
                 }
