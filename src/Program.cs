@@ -89,7 +89,7 @@ internal class Program
     }
 
     /// <summary>
-    /// prints out a notice that the ogspc service is running and waits for confirmation
+    /// prints out a notice that the distributed layer service (TorleTecSQ-SPOCGS) is running and waits for confirmation
     /// </summary>
     internal static void DistributionServicePresent(bool dryRun)
     {

@@ -84,27 +84,27 @@ namespace springPatcher
         {
             _logger.Debug("Checking Management version.");
 
-            var managementCompatible = ParseVersionFile("Management");
+            var managementBuild = ParseVersionFile("Management");
             // Affected builds run from 30 up to 66; for example build 66 is patched and build 67
             // is not.
-            if (managementCompatible >= 30 && managementCompatible < 67)
+            if (managementBuild >= 30 && managementBuild < 67)
             {
-                _logger.Debug($"Management version is Build {managementCompatible} and will be patched.");
+                _logger.Debug($"Management version is Build {managementBuild} and will be patched.");
                 return true;
             }
 
             _logger.Debug("Checking Site Server version.");
 
-            var siteServerCompatible = ParseVersionFile("SPOC");
-            if (siteServerCompatible >= 30 && siteServerCompatible < 67)
+            var siteServerBuild = ParseVersionFile("SPOC");
+            if (siteServerBuild >= 30 && siteServerBuild < 67)
             {
-                _logger.Debug($"Site Server version is Build {siteServerCompatible} and will be patched.");
+                _logger.Debug($"Site Server version is Build {siteServerBuild} and will be patched.");
                 return true;
             }
 
             // Only when both version files are unreadable is this an error; a single unreadable
             // file with the other out of range counts as unaffected.
-            if (siteServerCompatible == -1 && managementCompatible == -1)
+            if (siteServerBuild == -1 && managementBuild == -1)
             {
                 _logger.Error("Cannot determine Build version. Patcher will not run.");
                 return false;

@@ -12,13 +12,13 @@ public static class YServiceController
     /// Anything not in the Stopped state counts, including services that are still starting or
     /// stopping.
     /// </summary>
-    public static ICollection<ServiceController> RunningServices => ActiveServices.Where(s => s.Status != ServiceControllerStatus.Stopped).ToList();
+    public static ICollection<ServiceController> RunningServices => InstalledServices.Where(s => s.Status != ServiceControllerStatus.Stopped).ToList();
 
     /// <summary>
     /// Only the services in the list below are considered; other services on the machine are
     /// ignored.
     /// </summary>
-    private static ICollection<ServiceController> ActiveServices =>
+    private static ICollection<ServiceController> InstalledServices =>
         ServiceController.GetServices().Where(s => Services.Contains(s.ServiceName)).ToList();
 
     public static readonly ICollection<string> Services = new[]
@@ -38,7 +38,7 @@ public static class YServiceController
         Dictionary<ServiceController, bool> servicesRunning = new();
 
         // stop selected services
-        foreach (var s in ActiveServices)
+        foreach (var s in InstalledServices)
         {
             // A paused service is stopped too, so the wait below ends, but is not restarted later;
             // one still changing state is neither stopped here nor restarted later.
@@ -55,7 +55,7 @@ public static class YServiceController
         
         // A fresh query is used here; WaitForStatus blocks with no timeout until each service
         // reaches Stopped.
-        foreach (var s in ActiveServices)
+        foreach (var s in InstalledServices)
         {
             if (!dryRun) s.WaitForStatus(ServiceControllerStatus.Stopped);
         }
