@@ -67,9 +67,8 @@ namespace springPatcher.servicePatchers
                 _logger.Warning(_webAppFolder + " folder does not exist. Application can continue.");
             }
 
-            var warPath = _webAppFolder + ".war";
             // Opening the archive throws if the war is missing.
-            using var zip = new ZipFile(warPath);
+            using var zip = new ZipFile(_webAppFolder + ".war");
             IStaticDataSource patchDataSource;
 
             // specifying the IStaticDataSource tell the library what it's doing the reading and wat it is reading

@@ -68,9 +68,8 @@ namespace springPatcher.servicePatchers
                 _logger.Warning(_webAppFolder + " folder does not exist. Application can continue.");
             }
 
-            var warPath = _webAppFolder + ".war";
             // The war must exist; the constructor throws otherwise.
-            using var zip = new ZipFile(warPath);
+            using var zip = new ZipFile(_webAppFolder + ".war");
             IStaticDataSource patchDataSource;
             // specifying the IStaticDataSource tell the library what it's doing the reading and wat it is reading
             Assembly assembly = typeof(ClassPatch).GetTypeInfo().Assembly;

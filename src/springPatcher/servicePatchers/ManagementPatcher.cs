@@ -12,7 +12,7 @@ namespace springPatcher.servicePatchers
     public class ManagementPatcher : IPatcher
     {
         private const string FolderName = "ROOT";
-        private readonly string _webAppFolder = Path.Combine("Management", "tomcat", "webapps", "ROOT");
+        private readonly string _webAppFolder = Path.Combine("Management", "tomcat", "webapps", FolderName);
         private readonly string _patchFilePath;
         private readonly bool _dryRun;
 
@@ -70,9 +70,8 @@ namespace springPatcher.servicePatchers
                 _logger.Warning(_webAppFolder + " folder does not exist. Application can continue.");
             }
 
-            var warPath = _webAppFolder + ".war";
             // This throws if ROOT.war is absent.
-            using var zip = new ZipFile(warPath);
+            using var zip = new ZipFile(_webAppFolder + ".war");
             IStaticDataSource patchDataSource;
 
             // specifying the IStaticDataSource tell the library what it's doing the reading and wat it is reading

@@ -67,10 +67,9 @@ namespace springPatcher.servicePatchers
                 _logger.Warning(_webAppFolder + " folder does not exist. Application can continue.");
             }
 
-            var warPath = _webAppFolder + ".war";
             // ClassPatch only calls this when the war exists, so opening it is expected to
             // succeed.
-            using var zip = new ZipFile(warPath);
+            using var zip = new ZipFile(_webAppFolder + ".war");
             IStaticDataSource patchDataSource;
 
             // specifying the IStaticDataSource tell the library what it's doing the reading and wat it is reading

@@ -25,7 +25,7 @@ namespace springPatcher.servicePatchers
             _logger = logger;
             _dryRun = dryRun;
             _pathToPatchClass = Path.Combine("WEB-INF", "classes", "com", "torletec", "vault");
-            _pathToPatchContext = Path.Combine("WEB-INF");
+            _pathToPatchContext = "WEB-INF";
             _webAppFolder = Path.Combine(root, _webAppFolder);
         }
 
@@ -72,10 +72,9 @@ namespace springPatcher.servicePatchers
                 _logger.Warning(_webAppFolder + " folder does not exist. Application can continue.");
             }
 
-            var warPath = _webAppFolder + ".war";
             // This throws if ROOT.war is missing, although ClassPatch only checks for the YPS
             // folder before calling.
-            using var zip = new ZipFile(warPath);
+            using var zip = new ZipFile(_webAppFolder + ".war");
             IStaticDataSource patchClassDataSource, patchContextDataSource;
 
             // specifying the IStaticDataSource tell the library what it's doing the reading and wat it is reading
